@@ -1,0 +1,9 @@
+namespace program
+{
+    enum MessageStateEnum
+    {
+        Queried,
+        Sent,
+        Errored
+    }
+}

@@ -1,0 +1,8 @@
+namespace program
+{
+    internal class MessageState
+    {
+        public const string QUEUED = "queued";
+        public const string ERRORED = "errored";
+    }
+}
