@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
@@ -7,17 +8,19 @@ namespace program
     class SMSCollection
     {
         private const string EMPTY_DISPOSITION_XML = "<dispositions></dispositions>";
+        private const string DATA_FILE_NAME = "dispositions.xml";
         private static SMSCollection _instance;
 
         private void SaveDataFile(string xml)
         {
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DATA_FILE_NAME), xml);
         }
 
         private string ReadDataFile()
         {
             try
             {
-                return string.Empty;
+                return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DATA_FILE_NAME));
             }
             catch (FileNotFoundException)
             {
