@@ -168,7 +168,7 @@ namespace program
             {
                 case MessageState.ERRORED:
                     return MessageStateEnum.Errored;
-                case "queried":
+                case MessageState.QUEUED:
                     return MessageStateEnum.Queried;
                  case "sent":
                     return MessageStateEnum.Sent;
@@ -259,7 +259,7 @@ namespace program
             {
                 foreach (XmlNode errorNode in errorsNode.ChildNodes)
                 {
-                    XmlNode messageKey = errorNode.SelectSingleNode("//details/key");
+                    XmlNode messageKey = errorNode.SelectSingleNode("details/key");
                     if (messageKey != null &&
                         sentMessages.ContainsKey(messageKey.InnerText))
                     {
