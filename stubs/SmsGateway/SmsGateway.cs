@@ -20,6 +20,7 @@ namespace stubs
         private const string PREFIX = "http://localhost:8765/";
         private const int START_CREDITS = 10;
         private const string QUEUED = "queued";
+        private const string DISPOSITION_XML = "<disposition><id>{0}</id><messages>{1}</messages></disposition>";
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, Account> _accounts = new Dictionary<string, Account>();
@@ -241,7 +242,7 @@ namespace stubs
                                     SecurityElement.Escape(messageNode["key"].InnerText), message.Id, message.Status);
             }
 
-            return string.Format("<disposition><id>{0}</id><messages>{1}</messages></disposition>", dispositionId, answer);
+            return string.Format(DISPOSITION_XML, dispositionId, answer);
         }
 
         private string Query(string dispositionId, Disposition disposition)
@@ -256,7 +257,7 @@ namespace stubs
                 answer.AppendFormat("<message><id>{0}</id><status>{1}</status></message>", message.Id, message.Status);
             }
 
-            return string.Format("<disposition><id>{0}</id><messages>{1}</messages></disposition>", dispositionId, answer);
+            return string.Format(DISPOSITION_XML, dispositionId, answer);
         }
     }
 }
