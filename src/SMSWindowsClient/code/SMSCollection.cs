@@ -82,9 +82,9 @@ namespace program
             else
                 return new List<int>();
 
-            XmlNodeList dispositionIds = doc.DocumentElement.SelectNodes("disposition");
+            XmlNodeList dispositionNodes = doc.DocumentElement.SelectNodes("disposition");
             List<int> result = new List<int>();
-            foreach (XmlNode idNode in dispositionIds) result.Add(int.Parse(idNode["id"].InnerText));
+            foreach (XmlNode dispositionNode in dispositionNodes) result.Add(int.Parse(dispositionNode["id"].InnerText));
         
             return result;
         }

@@ -275,10 +275,10 @@ namespace program
         private Dictionary<string, SMSItem> Assign(List<SMSItem> items)
         {
             Dictionary<string, SMSItem> assignment = new Dictionary<string, SMSItem>();
-            string messageSuffix = "msg";
+            string messageKeyPrefix = "msg";
             for (int i = 0; i < items.Count; i++)
             {
-                assignment.Add(messageSuffix + i, items[i]);
+                assignment.Add(messageKeyPrefix + i, items[i]);
             }
 
             return assignment;
