@@ -309,10 +309,9 @@ namespace program
             }
 
             StringBuilder sb = new StringBuilder();
-            HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+            WebResponse response = request.GetResponse();
             using (Stream responseStream = response.GetResponseStream())
             {
-                string temp = null;
                 int count = 0;
                 do
                 {
@@ -321,16 +320,13 @@ namespace program
 
                     if (count != 0)
                     {
-                        temp = Encoding.ASCII.GetString(buf, 0, count);
-                        sb.Append(temp);
+                        sb.Append(Encoding.ASCII.GetString(buf, 0, count));
                     }
                 }
                 while (count > 0);
             }
 
-            string result = sb.ToString();
-            
-            return result;
+            return sb.ToString();
         }
 
         private void SetBasicAuthHeader(HttpWebRequest request, String username, String password)
@@ -362,10 +358,9 @@ namespace program
             request.Credentials = myCredentialCache;
             SetBasicAuthHeader(request, username, password);
 
-            HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+            WebResponse response = request.GetResponse();
             using (Stream responseStream = response.GetResponseStream())
             {
-                string temp = null;
                 int count = 0;
 
                 do
@@ -375,16 +370,13 @@ namespace program
 
                     if (count != 0)
                     {
-                        temp = Encoding.ASCII.GetString(buf, 0, count);
-                        sb.Append(temp);
+                        sb.Append(Encoding.ASCII.GetString(buf, 0, count));
                     }
                 }
                 while (count > 0);
             }
 
-            string result = sb.ToString();
-            
-            return result;
+            return sb.ToString();
         }
 
         private string BuildEncodedQueryString(string[] elements, string[] data)
